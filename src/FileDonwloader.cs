@@ -18,7 +18,7 @@ namespace OpenApplicationUpdater
             {
                 using (HttpResponseMessage respond = await client.GetAsync(Url, HttpCompletionOption.ResponseHeadersRead))
                 {
-                    HttpRespondResult content = new HttpRespondResult {Content = await respond.Content.ReadAsStreamAsync(), StatusCode = respond.StatusCode.ToString(), IsSuccess = respond.IsSuccessStatusCode, ContentLength = respond.Content.Headers.ContentLength.GetValueOrDefault(), FileName = respond.Content.Headers.ContentDisposition?.FileName?.ValidFileName() ?? ValidFileName(GetUntil(Url, "?").Substring(Url.LastIndexOf('/') + 1))};
+                    HttpRespondResult content = new HttpRespondResult {Content = await respond.Content.ReadAsStreamAsync(), StatusCode = respond.StatusCode.ToString(), IsSuccess = respond.IsSuccessStatusCode, ContentLength = respond.Content.Headers.ContentLength.GetValueOrDefault(), FileName = respond.Content.Headers.ContentDisposition?.FileName?.ValidFileName() ?? ValidFileName(GetUntil(Url, "?").Substring(GetUntil(Url, "?").LastIndexOf('/') + 1))};
                     if (!content.IsSuccess)
                         return new DownloadedFileResult { DownloadStatus = DownloadedFileResult.Status.failed, FileName = "Not Exists", FileSize = "Not Measured", Now = DateTime.Now };
                     string FullPath = GeneratePath(content.FileName, directoryPath);
@@ -68,6 +68,6 @@ namespace OpenApplicationUpdater
 
             return text;
         }
-        static string GeneratePath(string fileName, string directoryPath) => $"{Directory.CreateDirectory(directoryPath).FullName}\\{fileName}";
+        static string GeneratePath(string fileName, string directoryPath) => Path.Combine(Directory.CreateDirectory(directoryPath).FullName, fileName);
     }
 }
