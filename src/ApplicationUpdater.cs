@@ -23,7 +23,7 @@ namespace OpenApplicationUpdater
                 Version CurrentVersion = new Version(currentVersion);
                 return (CurrentVersion.CompareTo(NewVersion) < 0, CSharpObject.GetValue(JsonDownloadLinkPropertyName).ToString());
             }
-            catch
+            catch (NullReferenceException)
             {
                 throw new Exception("Can't find a Json Property match what is provided!");
             }

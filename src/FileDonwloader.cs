@@ -20,7 +20,7 @@ namespace OpenApplicationUpdater
                 {
                     HttpRespondResult content = new HttpRespondResult {Content = await respond.Content.ReadAsStreamAsync(), StatusCode = respond.StatusCode.ToString(), IsSuccess = respond.IsSuccessStatusCode, ContentLength = respond.Content.Headers.ContentLength.GetValueOrDefault(), FileName = respond.Content.Headers.ContentDisposition?.FileName?.ValidFileName() ?? ValidFileName(GetUntil(Url, "?").Substring(GetUntil(Url, "?").LastIndexOf('/') + 1))};
                     if (!content.IsSuccess)
-                        return new DownloadedFileResult { DownloadStatus = DownloadedFileResult.Status.failed, FileName = "Not Exists", FileSize = "Not Measured", Now = DateTime.Now };
+                        throw new Exception(content.StatusCode);
                     string FullPath = GeneratePath(content.FileName, directoryPath);
                     using (FileStream file = File.Create(FullPath))
                     {
@@ -32,7 +32,8 @@ namespace OpenApplicationUpdater
                         {
                             await file.WriteAsync(buffer, 0, read, cancellationToken);
                             cancellationToken.ThrowIfCancellationRequested();
-                            Progress((TotalRead += read) / (float) content.ContentLength * 100);
+                            if (content.ContentLength > 0)
+                                Progress((TotalRead += read) / (float) content.ContentLength * 100);
                         }
                         
                         buffer = null;

@@ -91,7 +91,7 @@ namespace OpenApplicationUpdater.Tests
             await Refused("NotFound", Update(url + "missing.json"));
             await Refused("Can't find a Json Property match what is provided!", Update(Manifest("1.2.0", url + "files/app-1.2.0.zip"), "1.0.0", "release"));
             await Refused("Only Support Http, Https protocols", Update(Manifest("1.2.0", "ftp://127.0.0.1/app-1.2.0.zip")));
-            Assert.Null(await Update(Manifest("1.2.0", url + "files/missing.zip")));
+            await Refused("NotFound", Update(Manifest("1.2.0", url + "files/missing.zip")));
         }
 
         [Fact]
